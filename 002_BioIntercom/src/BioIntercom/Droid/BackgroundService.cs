@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using Android.App;
-using Android.Media;
-using Android.Widget;
 using Android.Content;
 using Android.Runtime;
 using BioIntercom.Services;
@@ -11,15 +9,13 @@ using BioIntercom.Models;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Android.OS;
-using AndroidX.Core.Content;
 using Xamarin.Forms;
 using Plugin.BluetoothLE;
 using static Android.Provider.Settings;
 using Android.Content.PM;
 using AndroidX.Core.App;
-using Android.Graphics.Drawables;
 
-
+[assembly: Dependency(typeof(BioIntercom.Droid.BackgroundService))]
 namespace BioIntercom.Droid
 {
     [Service(ForegroundServiceType = ForegroundService.TypeConnectedDevice)]

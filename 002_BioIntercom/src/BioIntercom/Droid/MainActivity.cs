@@ -9,7 +9,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Essentials;
 using BioIntercom.Services;
-using Android.Webkit;
 using AndroidX.AppCompat.App;
 
 namespace BioIntercom.Droid

@@ -234,6 +234,35 @@ namespace BioIntercom.Droid {
 			private Animator() {
 			}
 		}
+		
+		public partial class Drawable {
+			
+			// aapt resource value: 0x7f070000
+			public const int ic_close = 2131165184;
+			
+			static Drawable() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Drawable() {
+			}
+		}
+		
+		public partial class Mipmap {
+			
+			// aapt resource value: 0x7f0d0000
+			public const int appicon = 2131558400;
+			
+			// aapt resource value: 0x7f0d0001
+			public const int icon = 2131558401;
+			
+			static Mipmap() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Mipmap() {
+			}
+		}
 	}
 }
 #pragma warning restore 1591

@@ -2,8 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Runtime;
 
-using Xamarin.Android;
-
 namespace Xamarin.CommunityToolkit.Initializer
 {
 	/// <summary>
