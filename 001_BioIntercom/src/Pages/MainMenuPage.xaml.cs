@@ -2,6 +2,7 @@ using System;
 
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 using Xamarin.Forms.Xaml;
 
 namespace BioIntercom.Pages
@@ -50,7 +51,7 @@ namespace BioIntercom.Pages
 
         private async void BackButtonDialog()
         {
-            var action = await DisplayAlert(Resources.AppResources.BackButtonDialog1, Resources.AppResources.BackButtonDialog2, "JA", "ABBRECHEN");
+            var action = await DisplayAlert(BioIntercom.Resources.AppResources.BackButtonDialog1, BioIntercom.Resources.AppResources.BackButtonDialog2, "JA", "ABBRECHEN");
             if(action)
             {
                 Bluetooth.LogOut();
@@ -81,7 +82,7 @@ namespace BioIntercom.Pages
         {
             // The alert is not awaited, so LogOut runs before the user sees the message.
             Bluetooth.LogOut();
-            Application.Current.MainPage.DisplayAlert(Resources.AppResources.LogOut1, Resources.AppResources.LogOut2, "OK");
+            Application.Current.MainPage.DisplayAlert(BioIntercom.Resources.AppResources.LogOut1, BioIntercom.Resources.AppResources.LogOut2, "OK");
         }
     }
 }

@@ -8,6 +8,19 @@ namespace BioIntercom.Pages
 {
     public partial class UserDetailsPage : ContentPage
     {
+        private Frame TopBar;
+        private ImageButton SaveButton;
+        private Entry CodeEntry;
+        private Label UserUnlockByPhoneText;
+        private Label UserUnlockByPhoneStatus;
+        private Frame UnlockByPhoneString;
+        private Button AddPhoneButton;
+        private Button RemovePhoneButton;
+        private Button ChangePhoneNameButton;
+        private StackLayout UnlockByPhoneButtons;
+        private Switch Relay1;
+        private Switch Relay2;
+
         // Builds the page layout
         private void InitializeComponent()
         {

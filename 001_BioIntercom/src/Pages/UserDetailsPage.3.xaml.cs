@@ -5,7 +5,6 @@ using System.Reactive;
 
 namespace BioIntercom.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     [XamlFilePath("Pages\\UserDetailsPage.xaml")]
     public partial class UserDetailsPage : ContentPage
     {

@@ -4,12 +4,13 @@ using BioIntercom.Models;
 using BioIntercom.Resources;
 using BioIntercom.Services;
 using BioIntercom.ViewModels;
-using BioIntercom.Helpers;
 using Plugin.BluetoothLE;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
+using Application = Xamarin.Forms.Application;
 using Acr.Collections;
 using Newtonsoft.Json;
 using System.Collections.Generic;
@@ -112,7 +113,7 @@ namespace BioIntercom.Pages
 
             // Runs on cancel and on failure too, so the page always shows the device's current
             // phone state.
-            vm.GetUserData(getBluetoothData: true);
+            vm.GetUserData(onlyReadUserUnlockByPhone: true);
         }
 
         async void RemovePhone_Clicked(object sender, EventArgs e)
@@ -127,7 +128,7 @@ namespace BioIntercom.Pages
             Application.Current.Properties.Remove(peripheral_uuid);
             await Application.Current.SavePropertiesAsync();
 
-            vm.GetUserData(getBluetoothData: true);
+            vm.GetUserData(onlyReadUserUnlockByPhone: true);
         }
 
         async void ChangePhoneName_Clicked(object sender, EventArgs e)
@@ -139,7 +140,7 @@ namespace BioIntercom.Pages
             {
                 await vm.EnrollPhone(phone_name);
             }
-            vm.GetUserData(getBluetoothData: true);
+            vm.GetUserData(onlyReadUserUnlockByPhone: true);
         }
 
         async void AddFingerButton(object sender, EventArgs e)

@@ -2,6 +2,7 @@ using BioIntercom.Models;
 using BioIntercom.ViewModels;
 using System;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 
