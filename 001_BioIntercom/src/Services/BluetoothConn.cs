@@ -391,7 +391,7 @@ namespace BioIntercom.Services
 
         Task<ResponseData> WriteUserField(byte field, User user, byte[] value) => Request(0xC9, Join(new[] { field }, UserId(user), value));
 
-        public Task<ResponseData> WriteUsername(User user, byte[] name) => WriteUserField(1, user, name);
+        public Task<ResponseData> WriteUsername(User user, byte[] name) => WriteUserField(1, user, name ?? new byte[0]);
 
         /// <summary>
         /// The flags are sent as given; callers pass them inverted (true: relay not allowed).

@@ -59,7 +59,7 @@ namespace BioIntercom.Droid
                 while (IsForegroundServiceRunning)
                 {
 
-                    if (Bluetooth.Device.IsConnected())
+                    if (Bluetooth.Device?.IsConnected() == true)
                     {
                         //wartezeit bis scannen
                         Java.Lang.Thread.Sleep(ConnectionRetryInterval);
