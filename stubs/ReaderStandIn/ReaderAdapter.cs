@@ -17,11 +17,11 @@ namespace ReaderStandIn
 
         ReaderAdapter() { }
 
-        /// <summary>Readers from a JSON array file; null gives one default BioKey 7020 reader.</summary>
+        /// <summary>Readers from a JSON array file; null gives one default reader, model 7020.</summary>
         public static ReaderAdapter Load(string readersJsonPath)
         {
             var configs = readersJsonPath == null
-                ? new List<ReaderConfig> { new ReaderConfig { Name = "BioKey 7020" } }
+                ? new List<ReaderConfig> { new ReaderConfig { Name = "Door reader 7020" } }
                 : JsonSerializer.Deserialize<List<ReaderConfig>>(File.ReadAllText(readersJsonPath),
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             var adapter = new ReaderAdapter();
@@ -29,7 +29,7 @@ namespace ReaderStandIn
             {
                 var c = configs[i];
                 adapter.readers.Add(new Reader(adapter, i + 1, c.Name, c.Rssi ?? -60,
-                    c.Revision ?? "11.5", c.Info ?? "BioKey 7020 v11.5"));
+                    c.Revision ?? "11.5", c.Info ?? "Model 7020 v11.5"));
             }
             return adapter;
         }
