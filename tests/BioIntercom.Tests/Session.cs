@@ -17,6 +17,8 @@ namespace BioIntercom.Tests
         public readonly StandInPhone Phone;
         readonly string dir;
 
+        public readonly Radio Radio;
+
         public Session(string readersJson = null, bool allow = true, Action<StandInOptions> configure = null)
         {
             dir = Directory.CreateTempSubdirectory("biointercom-test").FullName;
@@ -28,6 +30,7 @@ namespace BioIntercom.Tests
             }
             configure?.Invoke(options);
             Phone = StandInPhone.Start(options, typeof(MainActivity).Assembly);
+            Radio = Radio.Install();
             if (allow)
             {
                 Answer("Allow", "Allow", "Allow");
