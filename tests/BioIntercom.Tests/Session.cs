@@ -69,10 +69,20 @@ namespace BioIntercom.Tests
         /// <summary>Types text into the entry (or sets the slider) whose printed text contains field.</summary>
         public void Type(string field, string text) => Phone.Input(Control(field) + " " + text);
 
+        public void Input(int control, string text = null) => Phone.Input(text == null ? control.ToString() : control + " " + text);
+
         public void Connect(string reader = null)
         {
             reader = reader ?? Reader.Name;
             Expect(reader);
+            // The list may still be filling up: tap once it stays the same.
+            string before;
+            do
+            {
+                before = Screen;
+                System.Threading.Thread.Sleep(300);
+            }
+            while (Screen != before);
             Tap(reader);
             Expect("Connected to " + reader);
         }
@@ -88,8 +98,11 @@ namespace BioIntercom.Tests
         /// <summary>From the main menu: adds a user through the add-user page with a finger on the sensor.</summary>
         public void AddUser(string name, string finger, bool master = false)
         {
-            Tap("Users");
-            Expect("== UserPage");
+            if (!Screen.Contains("== UserPage"))
+            {
+                Tap("Users");
+                Expect("== UserPage");
+            }
             Tap("AddIcon");
             Expect("== AddUserPage");
             Type("Name", name);
@@ -101,6 +114,21 @@ namespace BioIntercom.Tests
             Tap("Add");
             Expect("== UserPage");
             Reader.LiftFinger();
+        }
+
+        /// <summary>From the user list: opens the user's details once they are loaded.</summary>
+        public void OpenUser(string name)
+        {
+            Tap(name);
+            Expect("Status: ");
+        }
+
+        /// <summary>From the main menu: logs out and connects again, back on the connected page.</summary>
+        public void Reconnect()
+        {
+            Tap("Logout");
+            Answer("OK");
+            Connect();
         }
 
         public static bool WaitUntil(Func<bool> condition, double seconds = 10)

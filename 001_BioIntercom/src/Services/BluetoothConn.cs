@@ -306,10 +306,9 @@ namespace BioIntercom.Services
                 var reply = new TaskCompletionSource<ResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
                 pendingCommand = command;
                 pendingReply = reply;
-                var frame = new byte[] { command, (byte)payload.Length, (byte)(payload.Length >> 8) }.Concat(payload).ToArray();
                 try
                 {
-                    await write.Write(frame);
+                    await write.Write(Frame(command, payload));
                 }
                 catch (Exception e)
                 {
@@ -329,6 +328,8 @@ namespace BioIntercom.Services
             }
         }
 
+        static byte[] Frame(byte command, byte[] payload) => new byte[] { command, (byte)payload.Length, (byte)(payload.Length >> 8) }.Concat(payload).ToArray();
+
         static byte[] UserId(User user) => user.Data.Take(8).ToArray();
 
         static byte[] Join(params byte[][] parts) => parts.SelectMany(part => part).ToArray();
@@ -337,7 +338,29 @@ namespace BioIntercom.Services
 
         public Task<ResponseData> WriteTimeWindow(int relay, ushort ms) => Request(0x0D, new byte[] { (byte)relay, (byte)ms, (byte)(ms >> 8) });
 
-        public Task<ResponseData> Enroll(byte[] slot, int step) => Request(0x20, Join(slot, new[] { (byte)step }));
+        /// <summary>
+        /// Sends one enrolment step; the reader answers when the sensor has an image, and the
+        /// answer comes through OnResponse.
+        /// </summary>
+        public async Task Enroll(byte[] slot, int step)
+        {
+            await requestLock.WaitAsync();
+            try
+            {
+                if (IsConnected && writeCharacteristic != null)
+                {
+                    await writeCharacteristic.Write(Frame(0x20, Join(slot, new[] { (byte)step })));
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            finally
+            {
+                requestLock.Release();
+            }
+        }
 
         public Task<ResponseData> GetFreeIDsV1() => Request(0x21, new byte[] { 1 });
 

@@ -122,10 +122,15 @@ namespace BioIntercom.ViewModels
 
         /// <summary>
         /// Reads the first 20 entries and replaces the list. The offset is only reset by Refresh,
-        /// not here.
+        /// not here. Loading shows as the RefreshView's IsRefreshing, which runs Refresh again;
+        /// the Loading flag keeps that from reading the page a second time.
         /// </summary>
         public async void RequestLogs()
         {
+            if (Loading)
+            {
+                return;
+            }
             Loading = true;
             ResponseData resp = await Bluetooth.GetLog(0, 20);
             if (resp.Logs == null)
