@@ -119,6 +119,7 @@ namespace BioIntercom.Tests
         /// <summary>From the user list: opens the user's details once they are loaded.</summary>
         public void OpenUser(string name)
         {
+            Expect(": " + name + "]");
             Tap(name);
             Expect("Status: ");
         }
