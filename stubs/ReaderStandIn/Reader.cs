@@ -69,6 +69,7 @@ namespace ReaderStandIn
         uint firmwareCrc;
         string finger;                          // on the sensor, or null
         int enrollSlot = -1, enrollSteps;       // enrolment in progress, or -1
+        byte[] heldEnroll;                      // a 7020's enrol step waiting for a finger, or null
         byte[] phoneId, challenge;
         int updateState, packetsLeft, imageSize; // 0 idle, 1 collecting, 2 expecting the CRC
         List<byte> image;
@@ -152,6 +153,7 @@ namespace ReaderStandIn
             lock (gate)
             {
                 finger = name;
+                if (heldEnroll != null) { var frame = heldEnroll; heldEnroll = null; Send(Handle(frame)); return; }
                 if (enrollSlot >= 0) return;
                 var t = templates.FirstOrDefault(x => x.Finger == name);
                 if (t == null) AddLog(1, null);
@@ -169,6 +171,7 @@ namespace ReaderStandIn
             if (s == ConnectionStatus.Disconnected)
             {
                 writeChar = notifyChar = null;
+                heldEnroll = null;
                 notifying = false;
                 enrollSlot = -1;
                 updateState = 0;
@@ -203,11 +206,18 @@ namespace ReaderStandIn
             {
                 if (c != writeChar || status != ConnectionStatus.Connected)
                     throw new InvalidOperationException("Not the write characteristic of a connected reader.");
-                byte[] reply = Handle(frame);
-                if (!notifying) return;
-                var n = notifyChar;
-                Post(() => { bool alive; lock (gate) alive = notifyChar == n; if (alive) n.Raise(reply); }, 3);
+                // A 7020 answers an enrol step once a finger lies on the sensor.
+                heldEnroll = is7020 && finger == null && frame?.Length > 0 && frame[0] == 0x20 ? frame : null;
+                if (heldEnroll == null) Send(Handle(frame));
             }
+        }
+
+        // Called under the lock.
+        void Send(byte[] reply)
+        {
+            if (!notifying) return;
+            var n = notifyChar;
+            Post(() => { bool alive; lock (gate) alive = notifyChar == n; if (alive) n.Raise(reply); }, 3);
         }
 
         // ---- Protocol ----

@@ -167,21 +167,27 @@ namespace BioIntercom.Tests
         [Fact]
         public void AddingAUserEnrollsTheFingerWithTheChosenRelays()
         {
-            using var s = new Session();
-            s.SignIn();
-            s.Tap("Users");
-            s.Tap("AddIcon");
-            s.Expect("== AddUserPage");
-            s.Type("Name", "Anna");
-            s.Tap("on");
-            s.Reader.PutFinger("anna");
-            s.Tap("Add");
-            s.Expect("== FingerScanPage");
-            s.Expect("[3: Anna]");
-            s.Reader.LiftFinger();
-            s.Reader.PutFinger("anna");
-            Assert.Equal(0, Opened(s).Type);
-            Assert.Equal(2, Opened(s).Relays);
+            // The default 7020 reader and another model, each with the finger placed after Add.
+            foreach (var readers in new[] { null, "[{\"name\": \"Side door\", \"info\": \"Model 4020 v11.5\"}]" })
+            {
+                using var s = new Session(readers);
+                s.SignIn();
+                s.Tap("Users");
+                s.Tap("AddIcon");
+                s.Expect("== AddUserPage");
+                s.Type("Name", "Anna");
+                s.Tap("on");
+                bool asked = false;
+                s.Radio.Corrupt = frame => { asked |= frame[0] == 0x20; return frame; };
+                s.Tap("Add");
+                Assert.True(Session.WaitUntil(() => asked));
+                s.Reader.PutFinger("anna");
+                s.Expect("[3: Anna]");
+                s.Reader.LiftFinger();
+                s.Reader.PutFinger("anna");
+                Assert.Equal(0, Opened(s).Type);
+                Assert.Equal(2, Opened(s).Relays);
+            }
         }
 
         [Fact]
@@ -258,9 +264,9 @@ namespace BioIntercom.Tests
         {
             using var s = new Session();
             s.SignIn();
-            s.AddUser("Anna", "anna");
-            s.OpenUser("Anna");
-            s.Type("Anna", "Anna B");
+            s.AddUser("Jürgen", "anna");
+            s.OpenUser("Jürgen");
+            s.Type("Jürgen", "Müller");
             s.Type("––––––", "123");
             s.Input(13);
             s.Input(14);
@@ -268,8 +274,8 @@ namespace BioIntercom.Tests
             s.Expect("== UserPage");
             Thread.Sleep(500);
             s.Phone.Input("pull");
-            s.Expect("[3: Anna B]");
-            s.OpenUser("Anna B");
+            s.Expect("[3: Müller]");
+            s.OpenUser("Müller");
             string screen = s.Screen;
             Assert.Contains("[8: |––––––]", screen);
             Assert.Contains("[12: on]", screen);
@@ -280,7 +286,7 @@ namespace BioIntercom.Tests
 
             s.Input(14);
             s.Type("––––––", "4321");
-            s.Type("Anna B", "\"\"");
+            s.Type("Müller", "\"\"");
             s.Tap("Save");
             s.Expect("== UserPage");
             Thread.Sleep(500);
@@ -360,20 +366,29 @@ namespace BioIntercom.Tests
             s.AddUser("Anna", "anna");
             s.Phone.Input("back");
             // Entries of one second only differ by type and user: Anna and a stranger take turns.
-            for (int i = 1; i <= 24; i++)
+            // A second enrolment puts a hidden entry among the newest 20 of the 37.
+            for (int i = 1; i <= 33; i++)
             {
-                s.Reader.PutFinger(i % 2 == 1 ? "anna" : "stranger");
+                if (i == 31)
+                {
+                    s.AddUser("Bea", "bea");
+                    s.Phone.Input("back");
+                }
+                s.Reader.PutFinger(i % 2 == 0 ? "anna" : "stranger");
                 s.Reader.LiftFinger();
             }
+            var shown = s.Reader.Log.Reverse().Where(entry => entry.Type <= 1).Select(entry => entry.Type == 0 ? "Anna" : "Denied").ToList();
             s.Tap("Log");
             s.Expect("Denied");
-            Func<int> rows = () => s.Screen.Split('\n').Count(line => line.StartsWith("- "));
-            Assert.True(Session.WaitUntil(() => rows() == 20));
+            Func<string[]> rows = () => s.Screen.Split('\n').Where(line => line.StartsWith("- ")).Select(line => line.Split("  ").Last()).ToArray();
+            Assert.True(Session.WaitUntil(() => rows().Length == 19));
             s.Phone.Input("end");
-            Assert.True(Session.WaitUntil(() => rows() == 25), s.Screen);
+            Assert.True(Session.WaitUntil(() => rows().Length == shown.Count), s.Screen);
             s.Phone.Input("end");
             Thread.Sleep(500);
-            Assert.Equal(25, rows());
+            Assert.Equal(shown, rows());
+            s.Phone.Input("pull");
+            Assert.True(Session.WaitUntil(() => rows().Length == 19), s.Screen);
         }
 
         [Fact]

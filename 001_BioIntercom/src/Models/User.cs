@@ -18,7 +18,7 @@ namespace BioIntercom.Models
         {
             if (Name == null)
                 return "Benutzer";
-            return System.Text.Encoding.UTF7.GetString(Name);
+            return System.Text.Encoding.UTF8.GetString(Name);
         }
 
         public void SetName(string name)

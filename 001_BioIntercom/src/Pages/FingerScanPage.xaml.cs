@@ -299,9 +299,8 @@ namespace BioIntercom.Pages
                         await Bluetooth.WriteUsername(User, User.Name);
                         if (newUser)
                         {
-                            // On this reader type, a new user always gets both relay flags written
-                            // as false, whatever was chosen.
-                            await Bluetooth.WriteUserRelay(User, false, false);
+                            // The relay flags are sent inverted, as in the BioKey7020 branch.
+                            await Bluetooth.WriteUserRelay(User, !setRelay1, !setRelay2);
                         }
                         await PopAsync(2);
                     }

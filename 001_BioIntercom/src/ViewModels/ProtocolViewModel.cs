@@ -10,14 +10,14 @@ namespace BioIntercom.ViewModels
 {
     /// <summary>
     /// Shows the access log and pages through it from the device. Only entries of type 0 or 1 are
-    /// kept and counted.
+    /// kept; every entry read is counted.
     /// </summary>
     public class ProtocolViewModel : BaseViewModel
     {
         public ObservableCollection<Log> Entries { get; set; }
         /// <summary>
-        /// Counts the kept entries and is used as the read offset on the device. Skipped entry
-        /// types do not advance it.
+        /// Counts every entry read and is used as the read offset on the device, which counts
+        /// skipped entry types too.
         /// </summary>
         short loaded;
 
@@ -40,7 +40,13 @@ namespace BioIntercom.ViewModels
         {
             Entries = new ObservableCollection<Log>();
 
+            // Loading shows as the RefreshView's IsRefreshing, which runs Refresh whenever it turns
+            // on: a Refresh while the page loads is its own and changes nothing.
             Refresh = new Command(() => {
+                if (Loading)
+                {
+                    return;
+                }
                 Entries.Clear();
                 loaded = 0;
                 RequestLogs();
@@ -113,8 +119,8 @@ namespace BioIntercom.ViewModels
                 if (log.Type == 0 || log.Type == 1)
                 {
                     Entries.Add(log);
-                    loaded += 1;
                 }
+                loaded += 1;
             }
 
             Loading = false;
@@ -122,15 +128,10 @@ namespace BioIntercom.ViewModels
 
         /// <summary>
         /// Reads the first 20 entries and replaces the list. The offset is only reset by Refresh,
-        /// not here. Loading shows as the RefreshView's IsRefreshing, which runs Refresh again;
-        /// the Loading flag keeps that from reading the page a second time.
+        /// not here.
         /// </summary>
         public async void RequestLogs()
         {
-            if (Loading)
-            {
-                return;
-            }
             Loading = true;
             ResponseData resp = await Bluetooth.GetLog(0, 20);
             if (resp.Logs == null)
@@ -156,8 +157,8 @@ namespace BioIntercom.ViewModels
                 if (log.Type == 0 || log.Type == 1)
                 {
                     Entries.Add(log);
-                    loaded += 1;
                 }
+                loaded += 1;
             }
             // A page with fewer than 10 raw entries is taken to mean the log is fully loaded.
             if (resp.Logs.Count < 10)

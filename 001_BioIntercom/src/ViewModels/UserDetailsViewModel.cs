@@ -209,7 +209,7 @@ namespace BioIntercom.ViewModels
                     // An emptied name is replaced by the placeholder before it is written.
                     Name = Resources.AppResources.UserNamePlaceholder;
                 }
-                await Bluetooth.WriteUsername(User, Encoding.ASCII.GetBytes(Name));
+                await Bluetooth.WriteUsername(User, Encoding.UTF8.GetBytes(Name));
             }
 
             if (Code != code_s)
