@@ -14,11 +14,12 @@ for (int i = 0; i < args.Length; i++)
         case "--share": options.ShareFile = Value(); break;
         case "--data": options.DataDir = Value(); break;
         case "--lang": options.Language = Value(); break;
+        case "--api": options.Api = int.Parse(Value()); break;
         case "--bluetooth-off": options.BluetoothOff = true; break;
         case "--location-off": options.LocationOff = true; break;
         case "--deny-permissions": options.DenyPermissions = true; break;
         default:
-            Console.Error.WriteLine($"unknown option {args[i]}; options: --readers FILE, --share FILE, --bluetooth-off, --location-off, --deny-permissions, --data DIR, --lang LANG");
+            Console.Error.WriteLine($"unknown option {args[i]}; options: --readers FILE, --share FILE, --bluetooth-off, --location-off, --deny-permissions, --data DIR, --lang LANG, --api LEVEL");
             return 2;
     }
 }

@@ -17,6 +17,12 @@ namespace Java.Lang
         public static Class FromType(global::System.Type type) => new Class(type);
     }
 
+    /// <summary>A Java method this API level does not have.</summary>
+    public sealed class NoSuchMethodError : Exception
+    {
+        public NoSuchMethodError(string message) : base(message) { }
+    }
+
     public static class Thread
     {
         public static void Sleep(long millis) => global::System.Threading.Thread.Sleep((int)millis);
@@ -55,13 +61,13 @@ namespace Android.OS
 
     public interface IBinder { }
 
-    public enum BuildVersionCodes { O = 26, UpsideDownCake = 34 }
+    public enum BuildVersionCodes { O = 26, Tiramisu = 33, UpsideDownCake = 34 }
 
     public static class Build
     {
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt => BuildVersionCodes.UpsideDownCake;
+            public static BuildVersionCodes SdkInt => (BuildVersionCodes)StandInOS.Current.Options.Api;
         }
     }
 }
@@ -204,7 +210,9 @@ namespace Android.Content
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Java.Lang.Object GetParcelableExtra(string name, Java.Lang.Class clazz) =>
-            Extras.TryGetValue(name, out var value) && clazz.Type.IsInstanceOfType(value) ? value : null;
+            (int)Android.OS.Build.VERSION.SdkInt < 33 ? throw new Java.Lang.NoSuchMethodError("getParcelableExtra(String, Class) needs API 33")
+            : Extras.TryGetValue(name, out var value) && clazz.Type.IsInstanceOfType(value) ? value : null;
+        public Java.Lang.Object GetParcelableExtra(string name) => Extras.TryGetValue(name, out var value) ? value : null;
     }
 }
 

@@ -28,6 +28,8 @@ namespace Android.App
         public string DataDir { get; set; }
         /// <summary>UI language, e.g. "de"; null: the machine's.</summary>
         public string Language { get; set; }
+        /// <summary>The Android API level the phone runs.</summary>
+        public int Api { get; set; } = 34;
         /// <summary>Where screens and OS messages are printed as they happen; null: nowhere.</summary>
         public TextWriter Output { get; set; }
     }

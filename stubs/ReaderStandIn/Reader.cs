@@ -26,7 +26,7 @@ namespace ReaderStandIn
         internal static readonly Guid WriteUuid = Guid.Parse("b1e0c0de-0001-4000-8000-00805f9b34fb");
         internal static readonly Guid NotifyUuid = Guid.Parse("b1e0c0de-0002-4000-8000-00805f9b34fb");
 
-        const byte OK = 0x80, ERROR = 0x81, DB_FULL = 0x84, IDS_UNKNOWN = 0x88, NOT_RECOGNIZED = 0x89,
+        const byte OK = 0x80, ERROR = 0x81, DB_FULL = 0x84, IDS_UNKNOWN = 0x87, NOT_RECOGNIZED = 0x89,
             NO_IMAGE = 0x8A, AUTH_FAILED = 0x8C;
         const int Capacity = 15;
 

@@ -88,7 +88,15 @@ namespace BioIntercom.Tests
             s.Reconnect();
             s.Tap("Configure reader");
             s.Expect("== MasterFingerPage");
-            s.Reader.PutFinger("anna");
+            s.Phone.Input("back");
+            s.Expect("Configure reader");
+            Thread.Sleep(1000);
+            int polls = 0;
+            s.Radio.Corrupt = frame => { polls += frame[0] == 0x48 ? 1 : 0; return frame; };
+            Thread.Sleep(1500);
+            Assert.Equal(0, polls);
+            s.Tap("Configure reader");
+            s.Expect("== MasterFingerPage");
             Thread.Sleep(1500);
             Assert.Contains("== MasterFingerPage", s.Screen);
             s.Reader.PutFinger("boss");
@@ -167,8 +175,9 @@ namespace BioIntercom.Tests
         [Fact]
         public void AddingAUserEnrollsTheFingerWithTheChosenRelays()
         {
-            // The default 7020 reader and another model, each with the finger placed after Add.
-            foreach (var readers in new[] { null, "[{\"name\": \"Side door\", \"info\": \"Model 4020 v11.5\"}]" })
+            // The default 7020 reader and another model, each with the finger placed after Add, and
+            // the enrol requests each sends for a finger already on the sensor.
+            foreach (var (readers, steps) in new[] { (null, 9), ("[{\"name\": \"Side door\", \"info\": \"Model 4020 v11.5\"}]", 8) })
             {
                 using var s = new Session(readers);
                 s.SignIn();
@@ -187,6 +196,29 @@ namespace BioIntercom.Tests
                 s.Reader.PutFinger("anna");
                 Assert.Equal(0, Opened(s).Type);
                 Assert.Equal(2, Opened(s).Relays);
+
+                // A page left when the link is lost takes no part in the next enrolment.
+                s.Reader.LiftFinger();
+                s.Tap("AddIcon");
+                s.Type("Name", "Ben");
+                asked = false;
+                s.Tap("Add");
+                Assert.True(Session.WaitUntil(() => asked));
+                s.Phone.Input("away");
+                s.Expect("The connection to the reader was lost.");
+                s.Answer("OK");
+                s.Phone.Input("near");
+                s.Phone.Input("pull");
+                s.SignIn();
+                int enrolls = 0;
+                s.Radio.Corrupt = frame => { enrolls += frame[0] == 0x20 ? 1 : 0; return frame; };
+                s.AddUser("Carl", "carl");
+                s.Expect("[4: Carl]");
+                Thread.Sleep(500);
+                Assert.Equal(steps, enrolls);
+                s.Reader.PutFinger("carl");
+                Assert.Equal(0, Opened(s).Type);
+                Assert.Equal(3, Opened(s).Relays);
             }
         }
 
@@ -298,6 +330,20 @@ namespace BioIntercom.Tests
             Assert.Equal(0, Opened(s).Type);
             Assert.Equal(1, Opened(s).Relays);
 
+            // A relay read that fails shows both relays on, and saving the name keeps the reader's.
+            s.Phone.Input("back");
+            s.Radio.Corrupt = frame => frame[0] == 0xC8 && frame[3] == 2 ? new byte[] { 0xC8, 0, 0 } : frame;
+            s.OpenUser("Name");
+            s.Radio.Corrupt = frame => frame;
+            s.Type("Name", "Ida");
+            s.Tap("Save");
+            s.Expect("== UserPage");
+            Thread.Sleep(500);
+            s.Reader.PutFinger("anna");
+            Assert.Equal(1, Opened(s).Relays);
+            s.Phone.Input("pull");
+            s.OpenUser("Ida");
+
             s.Input(12);
             s.Expect("At least one relay must stay on.");
             s.Answer("OK");
@@ -396,6 +442,14 @@ namespace BioIntercom.Tests
         {
             using var s = new Session();
             s.SignIn();
+            int reads = 0;
+            s.Radio.Corrupt = frame => frame[0] == 0x0C && ++reads > 0 ? new byte[] { 0x0C, 5, 0 } : frame;
+            s.Tap("Relays");
+            s.Expect("[2: ?|0]");
+            Thread.Sleep(1000);
+            Assert.Equal(2, reads);
+            s.Radio.Corrupt = frame => frame;
+            s.Phone.Input("back");
             s.Tap("Relays");
             s.Expect("[2: 1|0]");
             Assert.Contains("[3: 3|0]", s.Screen);
@@ -453,8 +507,8 @@ namespace BioIntercom.Tests
         [Fact]
         public void TheUpdateEntryShowsFromRevision11BelowTheEmbedded12Point9()
         {
-            using var s = new Session("[{\"name\": \"Rev 11.0\", \"revision\": \"11.0\"}, {\"name\": \"Rev 12.8\", \"revision\": \"12.8\"}, {\"name\": \"Rev 12.9\", \"revision\": \"12.9\"}, {\"name\": \"Rev 10.9\", \"revision\": \"10.9\"}]");
-            foreach (var (reader, shown) in new[] { ("Rev 11.0", true), ("Rev 12.8", true), ("Rev 12.9", false), ("Rev 10.9", false) })
+            using var s = new Session("[{\"name\": \"Rev 11.0\", \"revision\": \"11.0\"}, {\"name\": \"Rev 12.8\", \"revision\": \"12.8\"}, {\"name\": \"Rev 12.9\", \"revision\": \"12.9\"}, {\"name\": \"Rev 10.9\", \"revision\": \"10.9\"}, {\"name\": \"Rev 0.5\", \"revision\": \"0.5\"}]");
+            foreach (var (reader, shown) in new[] { ("Rev 11.0", true), ("Rev 12.8", true), ("Rev 12.9", false), ("Rev 10.9", false), ("Rev 0.5", false) })
             {
                 s.SignIn(reader);
                 s.Tap("Settings");
@@ -497,7 +551,7 @@ namespace BioIntercom.Tests
         }
 
         [Fact]
-        public void ThePinPageOpensTheMainMenuOnlyFor1234()
+        public void ThePinPageOpensTheMainMenuOnlyForItsPin()
         {
             using var s = new Session();
             s.Connect();
@@ -512,6 +566,22 @@ namespace BioIntercom.Tests
             foreach (var key in new[] { "1", "2", "\uE804", "2", "3", "4" })
             {
                 s.Tap(key);
+            }
+            s.Expect("== MainMenuPage");
+
+            // A PIN stored in the setting "Pin" takes the place of 1234.
+            s.App.Properties["Pin"] = "2580";
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => s.App.MainPage.Navigation.PushAsync(new LoginPage()));
+            s.Expect("== LoginPage");
+            foreach (var key in "1234")
+            {
+                s.Tap(key.ToString());
+            }
+            Assert.True(Session.WaitUntil(() => s.Screen.Count(c => c == '○') == 4));
+            Assert.Contains("== LoginPage", s.Screen);
+            foreach (var key in "2580")
+            {
+                s.Tap(key.ToString());
             }
             s.Expect("== MainMenuPage");
         }

@@ -19,7 +19,9 @@ namespace BioIntercom.Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
-            using (var s = new Session(allow: false, configure: options => options.ShareFile = file))
+            // The shared file is read on either side of API 33.
+            foreach (int api in new[] { 32, 34 })
+            using (var s = new Session(allow: false, configure: options => { options.ShareFile = file; options.Api = api; }))
             {
                 foreach (var permission in new[] { "BLUETOOTH_CONNECT", "BLUETOOTH_SCAN", "ACCESS_FINE_LOCATION" })
                 {
@@ -40,6 +42,12 @@ namespace BioIntercom.Tests
             using var s = new Session(allow: false, configure: options => options.DenyPermissions = true);
             Thread.Sleep(1500);
             Assert.Null(s.App);
+
+            // The system starts the Touch-and-Go service again with no App: it stops.
+            Android.App.Application.Context.StartForegroundService(new Android.Content.Intent(Android.App.Application.Context, typeof(BackgroundService)));
+            Thread.Sleep(500);
+            Assert.False(BackgroundService.IsForegroundServiceRunning);
+            Assert.Contains("service stopped", s.Phone.Transcript);
         }
 
         [Fact]

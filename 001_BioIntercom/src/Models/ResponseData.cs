@@ -35,7 +35,7 @@ namespace BioIntercom.Models
         public const byte DB_FULL = 0x84;    // Datenbank ist voll.
         public const byte DB_EMPTY = 0x85;    // Datenbank ist leer.
         public const byte IDS_USED = 0x86;    // ID-Nummer bereits vergeben.
-        public const byte IDS_UNKNOWN = 0x88;    // ID-Nummer unbekannt.
+        public const byte IDS_UNKNOWN = 0x87;    // ID-Nummer unbekannt.
 
         public const byte RECOGNIZED = 0x88;    // Der Finger-print-Match wird erkannt.
         public const byte NOT_RECOGNIZED = 0x89;    // Finger-print-Match-Score ist unter dem Mindestwert. Übereinstimmung wird nicht erkannt.

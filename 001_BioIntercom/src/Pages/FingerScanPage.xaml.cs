@@ -177,6 +177,16 @@ namespace BioIntercom.Pages
             return base.OnBackButtonPressed();
         }
 
+        // The page loses its parent when it is popped in any way, and the handler goes with it.
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent == null)
+            {
+                Bluetooth.OnResponse -= Bluetooth_OnRespose;
+            }
+        }
+
         private void Bluetooth_OnRespose(object sender, ResponseData response)
         {
             if (response == null)

@@ -10,7 +10,8 @@ namespace BioIntercom.Pages
     {
         private readonly string[] Password = new string[4]; // make new empty array
         private int Digits = 0; // current typed digits
-        private readonly string[] Secret = { "1", "2", "3", "4" };
+        // The PIN is the app setting "Pin", 1234 while none is stored.
+        private readonly string[] Secret = (Application.Current.Properties.TryGetValue("Pin", out object pin) ? (string)pin : "1234").Select(c => c.ToString()).ToArray();
 
         public LoginPage()
         {

@@ -16,6 +16,7 @@ namespace BioIntercom.Pages
     {
         private readonly BluetoothConn Bluetooth = (Application.Current as App).Bluetooth;
         private ResponseData responseData = new ResponseData();
+        private bool left;
 
         public MasterFingerPage()
         {
@@ -37,17 +38,28 @@ namespace BioIntercom.Pages
 
         private async void MasterFinger()
         {
-            // Polls every half second until the device reports the master finger; if no finger is
-            // ever confirmed, the loop never ends.
-            while (!responseData.MasterFinger)
+            // Polls every half second until the device reports the master finger or the page is
+            // left.
+            while (!responseData.MasterFinger && !left)
             {
                 responseData = await Bluetooth.GetMasterFingerStatus();
                 await Task.Delay(500);
+            }
+            if (left)
+            {
+                return;
             }
 
             // The clock is set only after confirmation, just before the main menu opens.
             await Bluetooth.SetClock();
             await Navigation.PushAsync(new MainMenuPage());
+        }
+
+        // The page loses its parent when it is popped.
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            left = Parent == null;
         }
 
         private async void Animation()

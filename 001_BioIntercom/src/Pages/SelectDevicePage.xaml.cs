@@ -20,6 +20,7 @@ namespace BioIntercom.Pages
     public partial class SelectDevicePage : ContentPage
     {
         bool hasConnected = false;
+        int taps;
         readonly BluetoothConn Bluetooth = ((App)Xamarin.Forms.Application.Current).Bluetooth;
 
         public SelectDevicePage()
@@ -49,13 +50,14 @@ namespace BioIntercom.Pages
 
         /// <summary>
         /// Total wait is 3 + 3 + 15 = 21 seconds before giving up; retries fire only if still
-        /// unconnected at 3 s and 6 s.
+        /// unconnected at 3 s and 6 s. A later tap takes over, and this one does nothing more.
         /// </summary>
         public async void ItemTapped(object sender, ItemTappedEventArgs e)
         {
             // Reset so a success flag from an earlier tap cannot suppress this tap's timeout
             // alert.
             hasConnected = false;
+            int tap = ++taps;
             ai.IsRunning = true;
             aiLayout.IsVisible = true;
             var deviceConnection = (IScanResult)e.Item;
@@ -63,12 +65,12 @@ namespace BioIntercom.Pages
             Bluetooth.Connect(device, true);
 
             await Task.Delay(3000);
-            if (!Bluetooth.IsConnected)
+            if (tap == taps && !Bluetooth.IsConnected)
             {
                 Bluetooth.ConnectionChainFix(device, 250);
             }
             await Task.Delay(3000);
-            if (!Bluetooth.IsConnected)
+            if (tap == taps && !Bluetooth.IsConnected)
             {
                 Bluetooth.ConnectionChainFix(device, 350);
             }
@@ -79,7 +81,7 @@ namespace BioIntercom.Pages
 
             // Both checks are needed: hasConnected covers a connection that later dropped after
             // navigation.
-            if (!hasConnected && !isConnected)
+            if (tap == taps && !hasConnected && !isConnected)
             {
                 ai.IsRunning = false;
                 aiLayout.IsVisible = false;

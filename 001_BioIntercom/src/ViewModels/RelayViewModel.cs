@@ -41,6 +41,8 @@ namespace BioIntercom.ViewModels
 
         readonly BluetoothConn Bluetooth = (Application.Current as App).Bluetooth;
 
+        bool retried;
+
         public RelayViewModel()
         {
             Get_RelayTimes();
@@ -70,9 +72,13 @@ namespace BioIntercom.ViewModels
             {
                 ValueRelay1 = "?";
                 ValueRelay2 = "?";
-                // On failure the read is retried at once with no limit or delay, and "?" stays on
-                // screen until a reply arrives.
-                Get_RelayTimes();
+                // On failure the read is retried once at once, and "?" stays on screen when that
+                // fails too.
+                if (!retried)
+                {
+                    retried = true;
+                    Get_RelayTimes();
+                }
             }
 
             IsVisible = true;

@@ -220,19 +220,18 @@ namespace BioIntercom.ViewModels
                 Array.Reverse(crcbytes);
                 CRC = "0x" + BitConverter.ToString(crcbytes).Replace("-", "").ToLower();
 
-                string strinfo = System.Text.Encoding.UTF8.GetString(info.Data);
-                // The whole reply is decoded and the first 4 characters are dropped. This assumes
-                // the CRC bytes decode to exactly 4 characters.
-                Info = strinfo.Substring(4);
+                // The text after the 4 CRC bytes is decoded.
+                string strinfo = System.Text.Encoding.UTF8.GetString(info.Data, 4, info.Data.Length - 4);
+                Info = strinfo;
             }
 
             ResponseData life = await Bluetooth.LifeCheck();
             if (life != null && life.Command == 80)
             {
-                // Each hex digit of the byte becomes one part of the version. For example, 0x12 is
-                // shown as "1.2".
-                Protocol = string.Join<int>(".", life.Data[0].ToString("X").Select(c => Convert.ToInt32(c.ToString(), 16)));
-                Revision = string.Join<int>(".", life.Data[1].ToString("X").Select(c => Convert.ToInt32(c.ToString(), 16)));
+                // Each of the byte's two hex digits becomes one part of the version. For example,
+                // 0x12 is shown as "1.2" and 0x05 as "0.5".
+                Protocol = string.Join<int>(".", life.Data[0].ToString("X2").Select(c => Convert.ToInt32(c.ToString(), 16)));
+                Revision = string.Join<int>(".", life.Data[1].ToString("X2").Select(c => Convert.ToInt32(c.ToString(), 16)));
 
                 // These are 16-bit counts with the low byte first. For example, bytes 10 02 give
                 // 10 + 256 × 2 = 522.
@@ -241,8 +240,6 @@ namespace BioIntercom.ViewModels
                 NumberTemplatesStored = (Convert.ToInt32(life.Data[6]) + 256 * Convert.ToInt32(life.Data[7])).ToString();
                 NumbertemplatesTaggedAsDeleted = (Convert.ToInt32(life.Data[8]) + 256 * Convert.ToInt32(life.Data[9])).ToString();
 
-                // The revision needs at least two hex digits. A byte below 0x10 gives only one
-                // part, and the Split indexing then throws.
                 string[] revisionsplit = Revision.Split('.');
                 int revisionh = int.Parse(revisionsplit[0]);
                 int revisionl = int.Parse(revisionsplit[1]);

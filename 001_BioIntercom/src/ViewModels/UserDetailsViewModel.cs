@@ -112,10 +112,10 @@ namespace BioIntercom.ViewModels
 
         /// <summary>
         /// The _s fields keep the values as last read, and SaveUser compares against them to find
-        /// edits.
+        /// edits. The relays start as shown, so a failed read writes nothing.
         /// </summary>
         readonly string name_s;
-        bool relay1_s, relay2_s, block_s;
+        bool relay1_s = true, relay2_s = true, block_s;
         string code_s;
 
         public UserDetailsViewModel(User selected_usr)

@@ -55,6 +55,7 @@ namespace BioIntercom.ViewModels
         {
             Loading = true;
             UserData.Clear();
+            UserCounter = 0;
 
             responseData = await Bluetooth.GetUsers();
 
@@ -114,8 +115,6 @@ namespace BioIntercom.ViewModels
             foreach (var userGroup in responseUserData.GroupBy(@in => @in.Data?.Take(8).ToArray(), new ByteArrayEqualityComparer()))
             {
                 var userDouble = userGroup.First();
-                // UserCounter is never reset here, so each refresh adds to the total left by the
-                // previous run.
                 UserCounter += 1;
                 newResponseUserData.Add(userDouble);
             }

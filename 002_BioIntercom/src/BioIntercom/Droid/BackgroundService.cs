@@ -28,10 +28,10 @@ namespace BioIntercom.Droid
         private const int ConnectionRetryInterval = 6000;
 
         /// <summary>
-        /// Resolved once at construction from the running Forms App, so the Forms application must
-        /// exist before the service is created.
+        /// Resolved once at construction from the running Forms App; null when the system starts
+        /// the service again with no App loaded.
         /// </summary>
-        BluetoothConn Bluetooth = (Xamarin.Forms.Application.Current as App).Bluetooth;
+        BluetoothConn Bluetooth = (Xamarin.Forms.Application.Current as App)?.Bluetooth;
 
         public override IBinder OnBind(Intent intent)
         {
@@ -42,9 +42,10 @@ namespace BioIntercom.Droid
         public override StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId)
         {
 
-            // The notification's stop action sends this action; after Stop the flag is false, so
-            // the loop started below exits immediately.
-            if (intent?.Action == "StopForegroundService")
+            // The notification's stop action sends this action, and a service with no App has no
+            // link to keep; after Stop the flag is false, so the loop started below exits
+            // immediately.
+            if (intent?.Action == "StopForegroundService" || Bluetooth == null)
             {
                 Stop();
             }

@@ -74,9 +74,11 @@ namespace BioIntercom.Droid
             byte[] binaryFile = null;
             if (Intent.Action == Android.Content.Intent.ActionSend && Intent.Type == "application/octet-stream")
             {
-                // The stream extra is read as a Uri; the whole file is copied into memory before
-                // the app is built.
-                var resultUri = Intent.GetParcelableExtra(Android.Content.Intent.ExtraStream, Java.Lang.Class.FromType(typeof(Android.Net.Uri))) as Android.Net.Uri;
+                // The stream extra is read as a Uri, through the typed overload from API 33 on; the
+                // whole file is copied into memory before the app is built.
+                var resultUri = (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu
+                    ? Intent.GetParcelableExtra(Android.Content.Intent.ExtraStream, Java.Lang.Class.FromType(typeof(Android.Net.Uri)))
+                    : Intent.GetParcelableExtra(Android.Content.Intent.ExtraStream)) as Android.Net.Uri;
                 using (var stream = base.ContentResolver.OpenInputStream(resultUri))
                 {
                     var memoryStream = new System.IO.MemoryStream();
