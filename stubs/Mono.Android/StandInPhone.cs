@@ -209,7 +209,8 @@ namespace Android.App
                     var list = Find<Xamarin.Forms.ListView>(page);
                     var refresh = Find<Xamarin.Forms.RefreshView>(page);
                     if (list != null && list.IsPullToRefreshEnabled) list.BeginRefresh();
-                    else if (refresh != null) refresh.IsRefreshing = true;
+                    // As the platform's pull gesture does: the page's binding of IsRefreshing stays.
+                    else if (refresh != null) ((Xamarin.Forms.IElementController)refresh).SetValueFromRenderer(Xamarin.Forms.RefreshView.IsRefreshingProperty, true);
                     else Print("(nothing to refresh)");
                     return;
                 case "end":

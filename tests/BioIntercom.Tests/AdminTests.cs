@@ -402,6 +402,18 @@ namespace BioIntercom.Tests
             s.Reader.PutFinger("carl");
             s.Phone.Input("pull");
             Assert.True(Session.WaitUntil(() => s.Screen.Split('\n').Count(line => line.StartsWith("- ")) == 4), s.Screen);
+
+            // The first load read the whole log; after a pull the end loads the older entries again.
+            Thread.Sleep(1100);
+            for (int i = 0; i < 25; i++)
+            {
+                s.Reader.PutFinger("dora");
+                s.Reader.LiftFinger();
+            }
+            s.Phone.Input("pull");
+            Assert.True(Session.WaitUntil(() => s.Screen.Split('\n').Count(line => line.StartsWith("- ")) == 20), s.Screen);
+            s.Phone.Input("end");
+            Assert.True(Session.WaitUntil(() => s.Screen.Split('\n').Count(line => line.StartsWith("- ")) == 29), s.Screen);
         }
 
         [Fact]

@@ -170,6 +170,8 @@ namespace BioIntercom.Tests
             Assert.True(Session.WaitUntil(() => !s.Screen.Contains("Stop Touch-and-Go")), s.Screen);
             Assert.False(BackgroundService.IsForegroundServiceRunning);
             Assert.True(Session.WaitUntil(() => s.Reader.Status == ConnectionStatus.Disconnected));
+            // The app has taken the drop before the next phone starts.
+            Assert.True(Session.WaitUntil(() => !((App)s.App).Bluetooth.logOut));
         }
 
         [Fact]

@@ -49,6 +49,7 @@ namespace BioIntercom.ViewModels
                 }
                 Entries.Clear();
                 loaded = 0;
+                loaded_all = false;
                 RequestLogs();
             });
 
