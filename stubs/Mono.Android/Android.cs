@@ -210,7 +210,7 @@ namespace Android.Content
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Java.Lang.Object GetParcelableExtra(string name, Java.Lang.Class clazz) =>
-            (int)Android.OS.Build.VERSION.SdkInt < 33 ? throw new Java.Lang.NoSuchMethodError("getParcelableExtra(String, Class) needs API 33")
+            Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.Tiramisu ? throw new Java.Lang.NoSuchMethodError("getParcelableExtra(String, Class) needs API 33")
             : Extras.TryGetValue(name, out var value) && clazz.Type.IsInstanceOfType(value) ? value : null;
         public Java.Lang.Object GetParcelableExtra(string name) => Extras.TryGetValue(name, out var value) ? value : null;
     }

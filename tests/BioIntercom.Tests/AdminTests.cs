@@ -455,7 +455,15 @@ namespace BioIntercom.Tests
             using var s = new Session();
             s.SignIn();
             int reads = 0;
-            s.Radio.Corrupt = frame => frame[0] == 0x0C && ++reads > 0 ? new byte[] { 0x0C, 5, 0 } : frame;
+            s.Radio.Corrupt = frame =>
+            {
+                if (frame[0] != 0x0C)
+                {
+                    return frame;
+                }
+                reads++;
+                return new byte[] { 0x0C, 5, 0 };
+            };
             s.Tap("Relays");
             s.Expect("[2: ?|0]");
             Thread.Sleep(1000);
@@ -567,34 +575,37 @@ namespace BioIntercom.Tests
         {
             using var s = new Session();
             s.Connect();
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => s.App.MainPage.Navigation.PushAsync(new LoginPage()));
-            s.Expect("== LoginPage");
-            foreach (var digit in "1235")
+            void OpenPinPage()
             {
-                s.Tap(digit.ToString());
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => s.App.MainPage.Navigation.PushAsync(new LoginPage()));
+                s.Expect("== LoginPage");
             }
-            Assert.True(Session.WaitUntil(() => s.Screen.Count(c => c == '○') == 4));
-            Assert.Contains("== LoginPage", s.Screen);
-            foreach (var key in new[] { "1", "2", "\uE804", "2", "3", "4" })
+            // Each character is a key's text; \uE804 is the delete key.
+            void Press(string keys)
             {
-                s.Tap(key);
+                foreach (var key in keys)
+                {
+                    s.Tap(key.ToString());
+                }
             }
+            void ExpectShakenAndCleared()
+            {
+                Assert.True(Session.WaitUntil(() => s.Screen.Count(c => c == '○') == 4));
+                Assert.Contains("== LoginPage", s.Screen);
+            }
+
+            OpenPinPage();
+            Press("1235");
+            ExpectShakenAndCleared();
+            Press("12\uE804234");
             s.Expect("== MainMenuPage");
 
             // A PIN stored in the setting "Pin" takes the place of 1234.
             s.App.Properties["Pin"] = "2580";
-            Xamarin.Forms.Device.BeginInvokeOnMainThread(() => s.App.MainPage.Navigation.PushAsync(new LoginPage()));
-            s.Expect("== LoginPage");
-            foreach (var key in "1234")
-            {
-                s.Tap(key.ToString());
-            }
-            Assert.True(Session.WaitUntil(() => s.Screen.Count(c => c == '○') == 4));
-            Assert.Contains("== LoginPage", s.Screen);
-            foreach (var key in "2580")
-            {
-                s.Tap(key.ToString());
-            }
+            OpenPinPage();
+            Press("1234");
+            ExpectShakenAndCleared();
+            Press("2580");
             s.Expect("== MainMenuPage");
         }
     }

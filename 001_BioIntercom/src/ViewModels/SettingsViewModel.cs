@@ -221,8 +221,7 @@ namespace BioIntercom.ViewModels
                 CRC = "0x" + BitConverter.ToString(crcbytes).Replace("-", "").ToLower();
 
                 // The text after the 4 CRC bytes is decoded.
-                string strinfo = System.Text.Encoding.UTF8.GetString(info.Data, 4, info.Data.Length - 4);
-                Info = strinfo;
+                Info = System.Text.Encoding.UTF8.GetString(info.Data, 4, info.Data.Length - 4);
             }
 
             ResponseData life = await Bluetooth.LifeCheck();
